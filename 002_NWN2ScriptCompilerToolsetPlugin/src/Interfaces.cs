@@ -30,4 +30,15 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
         /// </summary>
         IEnumerable<ScriptResourceDescriptor> EnumerateScriptDescriptors();
     }
+
+    /// <summary>
+    /// Named only by ICompilerProcessRunner, the external-process path that nothing runs.
+    /// </summary>
+    internal sealed class CompilerInvocation
+    {
+    }
+
+    internal sealed class CompilerProcessResult
+    {
+    }
 }

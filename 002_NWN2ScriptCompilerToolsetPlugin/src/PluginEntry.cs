@@ -1,6 +1,5 @@
 using System;
 using NWN2Toolset.Plugins;
-using NWN2Toolset.NWN2.Views;
 using TD.SandBar;
 using OEIShared.Utils;
 
@@ -502,7 +501,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin {
             }
         }
 
-        private static PluginLifecycleReason ReleaseReason(
+        internal static PluginLifecycleReason ReleaseReason(
             CompilerHookReleaseOutcome outcome) {
             switch (outcome) {
                 case CompilerHookReleaseOutcome.PluginRestored:

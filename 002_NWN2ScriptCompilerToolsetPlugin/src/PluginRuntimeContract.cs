@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using NWN2Toolset;
 using NWN2Toolset.Plugins;
-using NWN2Toolset.NWN2.Data;
 using OEIShared.IO;
 using OEIShared.Utils;
 
