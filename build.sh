@@ -18,3 +18,6 @@ dotnet build 002_NWN2ScriptCompilerToolsetPlugin/tests/PluginTests.csproj -c Rel
 dotnet build examples/ToolsetExample/ToolsetExample.csproj -c Release -nologo -v q "${contract[@]}"
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 mono "$runner" 002_NWN2ScriptCompilerToolsetPlugin/tests/bin/Release/net48/PluginTests.dll -noshadow -nologo
+
+dotnet build 001_IxneTo/IxneTo.csproj -c Release -nologo -v q
+dotnet test 001_IxneTo/tests/SetupTests.csproj -c Release -nologo -v q

@@ -1,6 +1,6 @@
 namespace IxneTo;
 
-internal sealed record CompletionComponent(string Icon, string Heading, string Detail);
+public sealed record CompletionComponent(string Icon, string Heading, string Detail);
 
 internal static class ServicingPresentation
 {
@@ -35,9 +35,9 @@ internal static class ServicingPresentation
     /// <summary>
     /// Any mode not listed throws, so a new ServicingMode value needs its text added here.
     /// </summary>
-    internal static string ReadyBody(ServicingMode mode) => mode switch { ServicingMode.Install => "Setup is ready to install the Legends NWN2:EE Script Compiler with the following configuration. Click Install to begin.", ServicingMode.Update => "Setup is ready to update your Legends NWN2:EE Script Compiler installation. Your installation folder, selected NWN2 installation and installed components will be preserved. Click Update to begin.", ServicingMode.Repair => "Setup is ready to repair your Legends NWN2:EE Script Compiler installation and verify its integration. Your projects and generated SDK data will be preserved. Click Repair to begin.", ServicingMode.ChangeInstallation => "Setup is ready to change the NWN2 installation used by your compiler. The new selection will be prepared before integration moves. Click Change to begin.", ServicingMode.Uninstall => "Setup is ready to remove the Legends NWN2:EE Script Compiler and its Toolset integration. Your projects and generated SDK data will be preserved. Click Uninstall to begin.", _ => throw new ArgumentOutOfRangeException(nameof(mode))};
+    internal static string ReadyBody(ServicingMode mode) => mode switch { ServicingMode.Install => "Setup is ready to install the Legends NWN2:EE Script Compiler with the following configuration. Click Install to begin.", ServicingMode.Update => "Setup is ready to update your Legends NWN2:EE Script Compiler installation. Your installation folder, selected NWN2 installation and installed components will be preserved. Click Update to begin.", ServicingMode.Repair => "Setup is ready to repair your Legends NWN2:EE Script Compiler installation and verify its integration. Your projects and generated SDK data will be preserved. Click Repair to begin.", ServicingMode.ChangeInstallation => "Setup is ready to change the NWN2 installation used by your compiler. The new selection will be prepared before integration moves. Click Change to begin.", ServicingMode.ChangeComponents => "Setup is ready to change the installed components of your Legends NWN2:EE Script Compiler installation. Your projects and generated SDK data will be preserved. Click Change to begin.", ServicingMode.Uninstall => "Setup is ready to remove the Legends NWN2:EE Script Compiler and its Toolset integration. Your projects and generated SDK data will be preserved. Click Uninstall to begin.", _ => throw new ArgumentOutOfRangeException(nameof(mode))};
 
-    internal static string Heading(ServicingMode mode) => mode switch { ServicingMode.Install => "Installing Legends NWN2:EE Script Compiler", ServicingMode.Repair => "Repairing your compiler installation", ServicingMode.ChangeInstallation => "Changing your NWN2 installation", ServicingMode.Update => "Updating your compiler installation", ServicingMode.Uninstall => "Removing Legends NWN2:EE Script Compiler", _ => throw new ArgumentOutOfRangeException(nameof(mode))};
+    internal static string Heading(ServicingMode mode) => mode switch { ServicingMode.Install => "Installing Legends NWN2:EE Script Compiler", ServicingMode.Repair => "Repairing your compiler installation", ServicingMode.ChangeInstallation => "Changing your NWN2 installation", ServicingMode.Update => "Updating your compiler installation", ServicingMode.ChangeComponents => "Changing your installed components", ServicingMode.Uninstall => "Removing Legends NWN2:EE Script Compiler", _ => throw new ArgumentOutOfRangeException(nameof(mode))};
 
     /// <summary>
     /// Install, ChangeInstallation and Uninstall all show the same generic text.
@@ -86,6 +86,36 @@ internal static class ServicingPresentation
     /// promised in its ReadyBody text. These strings are the keys StageLabel matches on.
     /// </summary>
     internal static string[] Stages(ServicingMode mode) => mode == ServicingMode.ChangeInstallation ? ["Checking installation and running applications", "Preparing Neverwinter Nights 2 Script SDK", "Installing compiler files and Toolset integration", "Verifying installation"] : mode == ServicingMode.Uninstall ? ["Checking installation and running applications", "Removing installer-owned files", "Verifying installation"] : ["Checking installation and running applications", "Installing compiler files and Toolset integration", "Preparing Neverwinter Nights 2 Script SDK", "Verifying installation"];
+
+    /// <summary>
+    /// The stages of one run: the extension's removal first when a managed extension is dropped
+    /// (always shown for ChangeComponents, for Update only when VS Code is available), or when an
+    /// uninstall removes it; then the mode's stages; then the extension's installation when it is
+    /// selected in a mode that services it.
+    /// </summary>
+    internal static string[] Stages(ServicingMode mode, bool includeCode, bool removeManagedExtension, bool extensionAvailable)
+    {
+        var removing = mode == ServicingMode.Uninstall ? includeCode
+            : removeManagedExtension && !includeCode && (mode == ServicingMode.ChangeComponents || extensionAvailable);
+        var installing = includeCode && mode is not (ServicingMode.ChangeInstallation or ServicingMode.Uninstall);
+        return [.. removing ? ["Removing Visual Studio Code Extension"] : Array.Empty<string>(), .. Stages(mode),
+            .. installing ? ["Installing Visual Studio Code Extension"] : Array.Empty<string>()];
+    }
+
+    /// <summary>The ready page's rows, with the Visual Studio Code row on the same terms as Components.</summary>
+    internal static IReadOnlyList<CompletionComponent> ReadyComponents(ServicingMode mode, bool includeCode) =>
+        ReadyComponentSummary.Create(includeCode && mode != ServicingMode.ChangeInstallation);
+
+    internal static string ReadyComponentsHeading(ServicingMode mode) =>
+        mode == ServicingMode.Update ? "Installed Components" : "Components to be Configured";
+
+    /// <summary>The maintenance page's choice; with none checked it is Repair.</summary>
+    internal static ServicingMode MaintenanceMode(bool changeInstallation, bool changeComponents, bool uninstall) =>
+        changeInstallation ? ServicingMode.ChangeInstallation : changeComponents ? ServicingMode.ChangeComponents
+        : uninstall ? ServicingMode.Uninstall : ServicingMode.Repair;
+
+    /// <summary>Changing the installation goes to the game page; every other choice goes straight to Ready.</summary>
+    internal static int MaintenanceNextPage(ServicingMode mode) => mode == ServicingMode.ChangeInstallation ? 2 : 3;
 
     /// <summary>
     /// The code flag adds the Visual Studio Code row in every mode except ChangeInstallation, which

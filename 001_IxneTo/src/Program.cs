@@ -6,6 +6,13 @@ using WixToolset.BootstrapperApplicationApi;
 
 namespace IxneTo;
 
+internal static class Program
+{
+    /// <summary>Burn loads Setup as its bootstrapper application and runs it on the engine.</summary>
+    [STAThread]
+    internal static void Main() => ManagedBootstrapperApplication.Run(new ShellBootstrapper());
+}
+
 public sealed record PreparationResult(bool Success, string Message, string TechnicalDetails);
 
 public sealed record CodeInstallation(string Executable, string Cli, Version Version);

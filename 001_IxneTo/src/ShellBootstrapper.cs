@@ -402,6 +402,6 @@ internal sealed class ShellBootstrapper : BootstrapperApplication, IBurnOperatio
         // Locked files always cancel rather than prompting for a retry.
         args.Result = Result.Cancel;
     }
-    protected override void OnError(ErrorEventArgs args) { base.OnError(args); WriteLog($"Installer error {args.ErrorCode}: {args.ErrorMessage}"); args.Result = Result.Cancel; }
+    protected override void OnError(WixToolset.BootstrapperApplicationApi.ErrorEventArgs args) { base.OnError(args); WriteLog($"Installer error {args.ErrorCode}: {args.ErrorMessage}"); args.Result = Result.Cancel; }
     protected override void OnExecuteMsiMessage(ExecuteMsiMessageEventArgs args) { base.OnExecuteMsiMessage(args); WriteLog(args.Message); }
 }

@@ -591,7 +591,7 @@ public partial class ShellWindow : Window
                 servicingSteps[index] = servicingSteps[index] with
                     { Mark = "○", Time = DateTime.Now.ToString("HH:mm:ss"), Color = Brushes.DeepSkyBlue };
                 // For example, stage index 2 of 8 shows 25%. The bar reaches 100% only after a
-                // Completed outcome.
+                // Succeeded outcome.
                 InstallProgress.Value = index * 100.0 / stages.Length;
                 ProgressPercent.Text = $"{InstallProgress.Value:0}%";
             }
@@ -605,7 +605,7 @@ public partial class ShellWindow : Window
         servicingCancellation.Dispose();
         servicingCancellation = null;
         HideModal();
-        if (result.Outcome == ServicingOutcome.Completed)
+        if (result.Outcome == ServicingOutcome.Succeeded)
         {
             InstallProgress.Value = 100;
             ProgressPercent.Text = "100%";
@@ -613,7 +613,7 @@ public partial class ShellWindow : Window
         }
         else
         {
-            // On any outcome other than Completed, return to the ready page underneath a
+            // On any outcome other than Succeeded, return to the ready page underneath a
             // Close-only modal, so the user can review before closing.
             page = 3;
             ShowPage();
@@ -644,7 +644,7 @@ public partial class ShellWindow : Window
         {
             // The guide is offered only after a completed non-uninstall run. In preview,
             // Production is null, so it is never opened.
-            bool canOpenGuide = Production is { Result.Outcome: ServicingOutcome.Completed } production
+            bool canOpenGuide = Production is { Result.Outcome: ServicingOutcome.Succeeded } production
                 && production.Mode is not ServicingMode.Uninstall;
             ServicingPresentation.OpenGuide(
                 OpenGuide.IsChecked == true, canOpenGuide,

@@ -10,8 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using G16Installer;
-using WixToolset.Mba.Core;
 
 namespace IxneTo;
 
@@ -110,9 +108,9 @@ public static class VisualStudioCodeDetection
 
 public static class ReadyComponentSummary
 {
-    public static IReadOnlyList<SetupComponent> Create(Boolean includeVisualStudioCode)
+    public static IReadOnlyList<CompletionComponent> Create(Boolean includeVisualStudioCode)
     {
-        var components = new List<SetupComponent>
+        var components = new List<CompletionComponent>
         {
             new("CompilerIcon", "Standalone Compiler", "Compile NWScript from the command line."),
             new("ToolsetIcon", "NWN2 Toolset Integration", "Compile scripts from inside the Neverwinter Nights 2 EE 64 bit Toolset."),
