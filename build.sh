@@ -20,4 +20,8 @@ runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.
 mono "$runner" 002_NWN2ScriptCompilerToolsetPlugin/tests/bin/Release/net48/PluginTests.dll -noshadow -nologo
 
 dotnet build 001_IxneTo/IxneTo.csproj -c Release -nologo -v q
+setup=001_IxneTo/bin/Release/net8.0-windows/win-x64
+dotnet build 001_IxneTo/UninstallUser/LegendsUninstallUser.csproj -c Release -nologo -v q
+mkdir -p "$setup/UninstallUser"
+cp -r 001_IxneTo/UninstallUser/bin/Release/net8.0-windows/win-x64/. "$setup/UninstallUser/"
 dotnet test 001_IxneTo/tests/SetupTests.csproj -c Release -nologo -v q
