@@ -24,4 +24,5 @@ setup=001_IxneTo/bin/Release/net8.0-windows/win-x64
 dotnet build 001_IxneTo/UninstallUser/LegendsUninstallUser.csproj -c Release -nologo -v q
 mkdir -p "$setup/UninstallUser"
 cp -r 001_IxneTo/UninstallUser/bin/Release/net8.0-windows/win-x64/. "$setup/UninstallUser/"
+dotnet build stubs/leg_compiler/leg_compiler.csproj -c Release -nologo -v q -o "$setup/Discovery"
 dotnet test 001_IxneTo/tests/SetupTests.csproj -c Release -nologo -v q
