@@ -11,15 +11,21 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
 
         public void Dispose() { _fixture.Dispose(); }
 
+        private PluginEntry Loaded(NWN2ToolsetMainForm host)
+        {
+            _fixture.InstallNativeCompiler();
+            var entry = _fixture.CreateEntry(new FakeSessionFactory());
+            entry.Startup(host);
+            entry.Load(host);
+            return entry;
+        }
+
         [Fact]
         public void LoadTakesTheCompilerSlotAndUnloadPutsTheStockCompilerBack()
         {
             var stock = PluginFixture.Slot;
-            _fixture.InstallNativeCompiler();
-            var entry = _fixture.CreateEntry(new FakeSessionFactory());
             var host = new NWN2ToolsetMainForm();
-            entry.Startup(host);
-            entry.Load(host);
+            var entry = Loaded(host);
 
             Assert.Equal(PluginLoadState.Active, entry.LoadState);
             Assert.IsType<NativeScriptCompilerAdapter>(PluginFixture.Slot);
@@ -114,11 +120,8 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
         public void TheMenuTogglesTheCompilerOffAndOn()
         {
             var stock = PluginFixture.Slot;
-            _fixture.InstallNativeCompiler();
-            var entry = _fixture.CreateEntry(new FakeSessionFactory());
             var host = new NWN2ToolsetMainForm();
-            entry.Startup(host);
-            entry.Load(host);
+            var entry = Loaded(host);
 
             entry.PluginMenuItem.PerformClick();
             Assert.Same(stock, PluginFixture.Slot);
