@@ -18,8 +18,7 @@ internal sealed class ServicingTransaction
 
     internal ServicingTransaction(BurnMachine machine, CompilerSetupClient compiler)
         : this(machine, compiler, compiler, compiler, SetupOrchestration.CaptureOriginalUser(), ProductState.Verify,
-            game => AdapterDisposition.Capture(game).Identity,
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Legends", "NWN2ScriptCompiler"))
+            game => AdapterDisposition.Capture(game).Identity, compiler.SupportRoot)
     { }
 
     internal ServicingTransaction(BurnMachine machine, ICompilerSetupClient compiler, IServicingSdk sdk,

@@ -21,6 +21,8 @@ public sealed class CompilerSetupClient(string executable):ICompilerSetupClient,
     readonly Func<bool> originalUser=SetupOrchestration.CaptureOriginalUser();
     readonly string supportRoot=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Legends","NWN2ScriptCompiler");
     readonly Func<string[],CancellationToken,Task<JsonElement>>? protocol;
+    /// <summary>The SDK support root every request of this client names.</summary>
+    internal string SupportRoot=>supportRoot;
     /// <summary>
     /// Field initializers of the primary constructor still run, then the isolated root, user check
     /// and protocol replace them.
