@@ -87,7 +87,8 @@ internal sealed class ServicingTransaction
     /// <summary>
     /// The new release is verified (SDK activated and checked, product verified) at Burn's
     /// boundary before the prior release is retired; a failure there lets Burn restore the prior
-    /// release, and the SDK selection is put back as it was.
+    /// release, and the SDK selection is put back as it was. An activation whose outcome is
+    /// uncertain cannot be put back and needs recovery.
     /// </summary>
     private async Task<ServicingResult> UpdateAsync(ServicingRequest request, bool includeCode, IProgress<string> progress, CancellationToken token)
     {
@@ -110,6 +111,7 @@ internal sealed class ServicingTransaction
             return Succeeded();
         }
         catch (UpgradeCleanupRequiredException cleanup) { return Recovery(cleanup.Message + "\n" + cleanup); }
+        catch (SdkActivationUncertainException uncertain) { return Recovery(uncertain.ToString()); }
         catch (Exception failure)
         {
             try

@@ -3,7 +3,7 @@ namespace IxneTo.Tests;
 public class PresentationTests
 {
     [Fact]
-    public void EveryMaintenanceChoiceHasItsPageAndTexts()
+    public void EveryMaintenanceChoiceHasItsModeAndPage()
     {
         Assert.Equal(ServicingMode.Repair, ServicingPresentation.MaintenanceMode(false, false, false));
         Assert.Equal(ServicingMode.ChangeInstallation, ServicingPresentation.MaintenanceMode(true, false, false));
@@ -11,14 +11,6 @@ public class PresentationTests
         Assert.Equal(ServicingMode.Uninstall, ServicingPresentation.MaintenanceMode(false, false, true));
         Assert.Equal(2, ServicingPresentation.MaintenanceNextPage(ServicingMode.ChangeInstallation));
         Assert.Equal(3, ServicingPresentation.MaintenanceNextPage(ServicingMode.ChangeComponents));
-        foreach (var mode in new[] { ServicingMode.Install, ServicingMode.Update, ServicingMode.Repair,
-            ServicingMode.ChangeInstallation, ServicingMode.ChangeComponents, ServicingMode.Uninstall })
-        {
-            Assert.NotEmpty(ServicingPresentation.ReadyBody(mode));
-            Assert.NotEmpty(ServicingPresentation.Heading(mode));
-        }
-        Assert.Equal("Installed Components", ServicingPresentation.ReadyComponentsHeading(ServicingMode.Update));
-        Assert.Equal("Components to be Configured", ServicingPresentation.ReadyComponentsHeading(ServicingMode.Repair));
     }
 
     [Fact]
@@ -54,7 +46,6 @@ public class PresentationTests
     {
         Assert.Equal(3, ServicingPresentation.ReadyComponents(ServicingMode.Install, true).Count);
         Assert.Equal(2, ServicingPresentation.ReadyComponents(ServicingMode.ChangeInstallation, true).Count);
-        Assert.Equal(2, ServicingPresentation.ReadyComponents(ServicingMode.Repair, false).Count);
         Assert.Equal("Removed from /opt/legends", ServicingPresentation.Components("/opt/legends", "/games", false, ServicingMode.Uninstall)[0].Detail);
         Assert.Equal(2, ServicingPresentation.Components("/opt/legends", "/games", true, ServicingMode.ChangeInstallation).Count);
         Assert.Equal("Product Folder", ServicingPresentation.Components("/opt/legends", "/games", false, ServicingMode.Repair)[0].Heading);

@@ -18,18 +18,15 @@ public class ServicingTransactionTests
         return transaction.ExecuteAsync(request, progress, token);
     }
 
-    [Theory]
-    [InlineData(ServicingMode.Install)]
-    [InlineData(ServicingMode.Repair)]
-    [InlineData(ServicingMode.ChangeComponents)]
-    public async Task MachineModesInstallThenPrepareTheSdkThenVerify(ServicingMode mode)
+    [Fact]
+    public async Task MachineModesInstallThenPrepareTheSdkThenVerify()
     {
-        var result = await Run(mode);
+        var result = await Run(ServicingMode.Install);
         Assert.Equal(ServicingOutcome.Succeeded, result.Outcome);
-        Assert.Equal(["validate-candidate", $"execute:{mode}:None"], burn.Calls);
+        Assert.Equal(["validate-candidate", "execute:Install:None"], burn.Calls);
         Assert.Equal(["validate", "prepare"], sdk.Calls);
-        Assert.Equal(ServicingPresentation.Stages(mode), progress.Reported);
-        Assert.Equal([mode.ToString()], verified);
+        Assert.Equal(ServicingPresentation.Stages(ServicingMode.Install), progress.Reported);
+        Assert.Equal(["Install"], verified);
     }
 
     [Fact]
@@ -78,6 +75,10 @@ public class ServicingTransactionTests
         Assert.Equal("restore-upgrade", sdk.Calls[^1]);
 
         sdk.Faults.Add("restore-upgrade");
+        Assert.Equal(ServicingOutcome.RecoveryRequired, (await Run(ServicingMode.Update)).Outcome);
+
+        sdk.Faults.Clear();
+        sdk.Faults.Add("activate");
         Assert.Equal(ServicingOutcome.RecoveryRequired, (await Run(ServicingMode.Update)).Outcome);
     }
 

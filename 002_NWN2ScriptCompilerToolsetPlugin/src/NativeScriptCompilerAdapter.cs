@@ -273,6 +273,11 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
             bool debug)
         {
             string ncsPath = Path.Combine(outputDirectory, primary + ".ncs");
+            // Every output is built before any is written, so a refused dependency file leaves no
+            // NCS or NDB behind.
+            byte[] depfile = _preferences.GenerateDependencies
+                ? new UTF8Encoding(false).GetBytes(ToolsetDependencyFile.Create(ncsPath, primary, result.Includes))
+                : null;
             File.WriteAllBytes(ncsPath, result.Ncs);
             var evidence = new CompilerOutputEvidence
             {
@@ -285,10 +290,8 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
                 evidence.NdbLength = result.Ndb.Length;
                 evidence.NdbSha256 = Sha256(result.Ndb);
             }
-            if (_preferences.GenerateDependencies)
+            if (depfile != null)
             {
-                byte[] depfile = new UTF8Encoding(false).GetBytes(
-                    ToolsetDependencyFile.Create(ncsPath, primary, result.Includes));
                 File.WriteAllBytes(Path.Combine(outputDirectory, primary + ".d"), depfile);
                 evidence.DepfileLength = depfile.Length;
                 evidence.DepfileSha256 = Sha256(depfile);

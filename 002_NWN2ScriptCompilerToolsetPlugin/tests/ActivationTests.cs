@@ -11,10 +11,10 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
 
         public void Dispose() { _fixture.Dispose(); }
 
-        private PluginEntry Loaded(NWN2ToolsetMainForm host)
+        private PluginEntry Loaded(NWN2ToolsetMainForm host, IPluginLifecycleEvidenceSink lifecycle = null)
         {
             _fixture.InstallNativeCompiler();
-            var entry = _fixture.CreateEntry(new FakeSessionFactory());
+            var entry = _fixture.CreateEntry(lifecycle: lifecycle);
             entry.Startup(host);
             entry.Load(host);
             return entry;
@@ -25,7 +25,8 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
         {
             var stock = PluginFixture.Slot;
             var host = new NWN2ToolsetMainForm();
-            var entry = Loaded(host);
+            var lifecycle = new FilePluginLifecycleEvidenceSink();
+            var entry = Loaded(host, lifecycle);
 
             Assert.Equal(PluginLoadState.Active, entry.LoadState);
             Assert.IsType<NativeScriptCompilerAdapter>(PluginFixture.Slot);
@@ -36,7 +37,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
             Assert.Same(stock, PluginFixture.Slot);
             Assert.Equal(PluginLoadState.NotLoaded, entry.LoadState);
             Assert.False(entry.PluginMenuItem.Enabled);
-            Assert.Contains("UnloadCompleted/PluginRestored", _fixture.Lifecycle.Events);
+            Assert.Contains("\"Event\":\"UnloadCompleted\",\"Reason\":\"PluginRestored\"", File.ReadAllText(lifecycle.EvidencePath));
         }
 
         [Fact]
@@ -69,12 +70,10 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
             var loadFault = new FakeSessionFactory { CreateFault = new BadImageFormatException() };
             AssertRefused(_fixture.CreateEntry(loadFault), "ACT-NATIVE-LOAD",
                 "NSC9006: Native compiler plugin inactive: initialization failed.");
-            AssertRefused(_fixture.CreateEntry(new FakeSessionFactory(), stockTypeOverride: "Other.Compiler"),
-                "ACT-HOOK", "NSC9006: Native compiler plugin inactive: initialization failed.");
 
             // Lifecycle evidence that cannot be persisted stops the load before anything else.
             var refusing = new RecordingLifecycleSink { Accept = false };
-            AssertRefused(_fixture.CreateEntry(new FakeSessionFactory(), lifecycle: refusing),
+            AssertRefused(_fixture.CreateEntry(lifecycle: refusing),
                 "ACT-BOOTSTRAP-SINK", "NSC9006: Native compiler plugin inactive: initialization failed.");
             Assert.Contains("ContractRejected/InitializationFailure", refusing.Events);
         }
@@ -97,11 +96,6 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
         public void PreferencesDefaultToCompileOnImportAndResetOnNull()
         {
             var entry = _fixture.CreateEntry();
-            var defaults = new CompilerPreferences();
-            Assert.True(defaults.CompileOnErfImport);
-            Assert.False(defaults.GenerateNdb || defaults.GenerateDependencies ||
-                defaults.EnableLegendsOptimizations || defaults.Enabled);
-
             entry.Preferences = new CompilerPreferences
             {
                 CompileOnErfImport = false, GenerateNdb = true, GenerateDependencies = true

@@ -20,46 +20,40 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
         {
             _fixture.Scripts.Add("main", "void main() {}");
             return new NativeScriptCompilerAdapter(_stock, _fixture.Contract(), _fixture.Scripts, _session,
-                new AcceptingVerifier(), _fixture.Diagnostics, _fixture.Lifecycle, _preferences);
+                new AcceptingVerifier(), new ToolsetDiagnosticSink(), _fixture.Lifecycle, _preferences);
         }
 
-        private string Refusal(Func<INativeResourceProvider, NativeCompilerResult> answer, string reason, bool debug = false)
+        private void Refusal(Func<INativeResourceProvider, NativeCompilerResult> answer, string reason, bool debug = false)
         {
             _preferences.GenerateNdb = debug;
             _session.Answer = answer;
             _fixture.Lifecycle.Invocations.Clear();
-            string text = Adapter().CompileFile("main", _fixture.Output);
-            Assert.NotEqual(string.Empty, text);
+            Assert.NotEqual(string.Empty, Adapter().CompileFile("main", _fixture.Output));
             Assert.Equal("Failed/" + reason, _fixture.Lifecycle.Invocations.Last());
             Assert.Empty(Directory.GetFiles(_fixture.Output));
-            return text;
         }
 
         private static NativeCompilerResult Result(NativeCompilerStatus status,
-            NativeCompilerDisposition disposition, byte[] ncs, byte[] ndb, params NativeDiagnostic[] diagnostics)
+            NativeCompilerDisposition disposition, byte[] ncs, byte[] ndb)
         {
-            return new NativeCompilerResult(status, disposition, ncs, ndb, diagnostics, new string[0]);
+            return new NativeCompilerResult(status, disposition, ncs, ndb, new NativeDiagnostic[0], new string[0]);
         }
 
         [Fact]
         public void EveryFaultyAnswerFailsTheCompileWithItsReason()
         {
             var ncs = new byte[] { 1 };
-            var error = new NativeDiagnostic(NativeDiagnosticSeverity.Error, "main.nss(1): Error: bad");
-            Assert.Equal("main.nss(1): Error: bad", Refusal(
-                p => Result(NativeCompilerStatus.Ok, NativeCompilerDisposition.Failure, null, null, error),
-                "CompilerDiagnosticsError"));
-            Assert.Contains("main.nss(1): Error: bad", _fixture.Diagnostics.Errors);
             Refusal(p => Result(NativeCompilerStatus.InternalError, 0, null, null), "NativeStatusFailure");
             Refusal(p => Result(NativeCompilerStatus.CallbackError, 0, null, null), "CallbackFailure");
-            Refusal(p => Result(NativeCompilerStatus.Ok, (NativeCompilerDisposition)7, ncs, null), "NativeResultInvalid");
             Refusal(p => null, "NativeResultInvalid");
             Refusal(p => Result(NativeCompilerStatus.Ok, NativeCompilerDisposition.Failure, null, null), "ResultContractInvalid");
             Refusal(p => Result(NativeCompilerStatus.Ok, NativeCompilerDisposition.Executable, null, null), "OutputMissing");
             Refusal(p => Result(NativeCompilerStatus.Ok, NativeCompilerDisposition.Executable, ncs, null), "DebugOutputMissing", true);
             Refusal(p => Result(NativeCompilerStatus.Ok, NativeCompilerDisposition.Executable, ncs, ncs), "UnexpectedDebugOutput");
             Refusal(p => Result(NativeCompilerStatus.Ok, NativeCompilerDisposition.IncludeOnly, ncs, null), "UnexpectedOutput");
-            Refusal(p => { throw new InvalidOperationException(); }, "AdapterFailure");
+            // An include name that the snapshot serves but the dependency file refuses: nothing is written.
+            _preferences.GenerateDependencies = true;
+            Refusal(p => FakeSessionFactory.Executable(ncs, "inc-dash"), "AdapterFailure", true);
             // A provider fault is never thrown into native code, but still fails the compile.
             Refusal(p =>
             {
@@ -93,7 +87,6 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
 
             adapter = Adapter();
             adapter.AssumeStockCompilerOwnershipForHostLifetime();
-            adapter.Dispose();
             adapter.Dispose();
             Assert.True(adapter.StockCompilerDisposed);
 

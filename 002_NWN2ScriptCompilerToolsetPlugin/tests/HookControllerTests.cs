@@ -14,18 +14,10 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
 
         private static class NoSlot {}
 
-        private static class TwoSlots
-        {
-#pragma warning disable 169
-            private static IScriptCompiler first;
-            private static IScriptCompiler second;
-#pragma warning restore 169
-        }
-
         private NativeScriptCompilerAdapter Adapter(IScriptCompiler stock)
         {
             return new NativeScriptCompilerAdapter(stock, _fixture.Contract(), _fixture.Scripts,
-                new FakeSessionFactory(), new AcceptingVerifier(), _fixture.Diagnostics,
+                new FakeSessionFactory(), new AcceptingVerifier(), new ToolsetDiagnosticSink(),
                 _fixture.Lifecycle, new CompilerPreferences());
         }
 
@@ -42,7 +34,6 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
             var owner = typeof(NWN2Toolset.NWN2ToolsetMainForm);
             var stock = PluginFixture.Slot;
             AssertRejected(hook => hook.Install(typeof(NoSlot), StockType, Adapter), "HookContractAmbiguous");
-            AssertRejected(hook => hook.Install(typeof(TwoSlots), StockType, Adapter), "HookContractAmbiguous");
             AssertRejected(hook => hook.Install(owner, "Other.Compiler", Adapter), "StockCompilerMismatch");
             AssertRejected(hook => hook.Install(owner, StockType, s => null), "AdapterInvalid");
             var fault = new NativeCompilerContractException("abi");

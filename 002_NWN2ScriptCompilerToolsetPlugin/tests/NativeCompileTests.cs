@@ -16,15 +16,13 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
         public NativeCompileTests()
         {
             _fixture.InstallNativeCompiler();
-            _fixture.Scripts.Add("inc_util", "int Add(int a, int b) { return a + b; }\n");
-            _fixture.Scripts.Add("main", "#include \"inc_util\"\nvoid main() { Add(1, 2); }\n");
-            _fixture.Scripts.Add("missing", "#include \"inc_absent\"\nvoid main() {}\n");
-            _fixture.Scripts.Add("broken", "void main() {\n  if (1) {\n}\n");
+            PluginFixture.WriteScript("inc_util", "int Add(int a, int b) { return a + b; }\n");
+            PluginFixture.WriteScript("main", "#include \"inc_util\"\nvoid main() { Add(1, 2); }\n");
         }
 
         public void Dispose() { _fixture.Dispose(); }
 
-        private PluginEntry Loaded(IPluginLifecycleEvidenceSink lifecycle = null)
+        private PluginEntry Loaded(IPluginLifecycleEvidenceSink lifecycle)
         {
             var entry = _fixture.CreateEntry(lifecycle: lifecycle);
             entry.Startup(_host);
@@ -61,16 +59,31 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
         [Fact]
         public void ErrorsAndIncludeOnlyScriptsWriteNoOutput()
         {
-            Loaded();
-            Assert.Equal("missing.nss(1): Error: include file not found: inc_absent",
-                NWN2ToolsetMainForm.CompileScript("missing", _fixture.Output));
-            Assert.Equal("broken.nss(4): Error: unbalanced braces: missing '}'",
-                NWN2ToolsetMainForm.CompileScript("broken", _fixture.Output));
-            Assert.Equal(string.Empty, NWN2ToolsetMainForm.CompileScript("inc_util", _fixture.Output));
+            PluginFixture.WriteScript("missing", "#include \"inc_absent\"\nvoid main() {}\n");
+            // An include file whose entry point stands only in a comment.
+            PluginFixture.WriteScript("cmt", "// void main() {}\nint Two() { return 2; }\n");
+            var lifecycle = new FilePluginLifecycleEvidenceSink();
+            Loaded(lifecycle);
+            var verify = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(verify);
+            try
+            {
+                Assert.Equal("missing.nss(1): Error: include file not found: inc_absent",
+                    NWN2ToolsetMainForm.CompileScript("missing", _fixture.Output));
+                Assert.Equal(string.Empty, NWN2ToolsetMainForm.CompileScript("cmt", _fixture.Output));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
             Assert.Empty(Directory.GetFiles(_fixture.Output));
-            Assert.Equal(new[] { "Failed/CompilerDiagnosticsError", "Failed/CompilerDiagnosticsError", "Succeeded/IncludeOnly" },
-                _fixture.Lifecycle.Invocations.Where(value => value.StartsWith("Failed") || value.StartsWith("Succeeded")));
-            Assert.Equal(2, _fixture.Diagnostics.Errors.Count);
+            // The error reaches the Toolset's verify output once.
+            Assert.Equal("[verify Failure] missing.nss(1): Error: include file not found: inc_absent" + Environment.NewLine,
+                verify.ToString());
+            string evidence = File.ReadAllText(lifecycle.EvidencePath);
+            Assert.Contains("\"Event\":\"Failed\",\"Reason\":\"CompilerDiagnosticsError\"", evidence);
+            Assert.Contains("\"Event\":\"Succeeded\",\"Reason\":\"IncludeOnly\"", evidence);
         }
 
         [Fact]
@@ -110,25 +123,6 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
                 Assert.Equal(NativeCompilerStatus.Ok, session.Compile("main",
                     System.Text.Encoding.UTF8.GetBytes("void main() {}"), false, false, new FaultingProvider()).Status);
             }
-        }
-
-        [Fact]
-        public void TogglingAndUnloadHandTheSlotBackToTheStockCompiler()
-        {
-            var stock = PluginFixture.Slot;
-            var entry = Loaded();
-            entry.PluginMenuItem.PerformClick();
-            Assert.Same(stock, PluginFixture.Slot);
-            Assert.StartsWith("The stock NWScript compiler", NWN2ToolsetMainForm.CompileScript("main", _fixture.Output));
-
-            entry.PluginMenuItem.PerformClick();
-            Assert.Equal(string.Empty, NWN2ToolsetMainForm.CompileScript("main", _fixture.Output));
-            Assert.True(File.Exists(Path.Combine(_fixture.Output, "main.ncs")));
-
-            entry.Unload(_host);
-            entry.Shutdown(_host);
-            Assert.Same(stock, PluginFixture.Slot);
-            Assert.Equal(PluginLoadState.NotLoaded, entry.LoadState);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using OEIShared.IO;
 using OEIShared.Utils;
 using Xunit;
 
@@ -13,11 +14,12 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
     /// <summary>
     /// One plugin installation in a temp folder: a staged support root, and an install folder whose
     /// relative name starts with a drive letter (the only form the registration rule accepts), made
-    /// in a scratch working folder.
+    /// in a scratch working folder; and the Toolset's script folder, emptied for each test.
     /// </summary>
     internal sealed class PluginFixture : IDisposable
     {
         private static readonly string Scratch = CreateScratch();
+        private static readonly string Module = CreateModule();
         private static readonly FieldInfo SlotField = typeof(NWN2Toolset.NWN2ToolsetMainForm)
             .GetField("scriptCompiler", BindingFlags.Static | BindingFlags.NonPublic);
         private readonly IScriptCompiler _originalStock = Slot;
@@ -33,6 +35,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
             InstallRoot = Path.GetFullPath(InstallName);
             Output = Path.Combine(Root, "out");
             Directory.CreateDirectory(Output);
+            foreach (string script in Directory.GetFiles(Module)) File.Delete(script);
         }
 
         internal string Root { get; private set; }
@@ -42,13 +45,18 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
         internal string InstallRoot { get; private set; }
         internal string Output { get; private set; }
         internal RecordingLifecycleSink Lifecycle { get; } = new RecordingLifecycleSink();
-        internal RecordingDiagnosticSink Diagnostics { get; } = new RecordingDiagnosticSink();
         internal MemoryScriptSource Scripts { get; } = new MemoryScriptSource();
 
         internal static IScriptCompiler Slot
         {
             get { return (IScriptCompiler)SlotField.GetValue(null); }
             set { SlotField.SetValue(null, value); }
+        }
+
+        /// <summary>Writes a script into the folder that the Toolset's resource manager reads.</summary>
+        internal static void WriteScript(string name, string text)
+        {
+            File.WriteAllText(Path.Combine(Module, name + ".nss"), text);
         }
 
         /// <summary>Puts the real native stand-in, as the build wrote it, into the install folder.</summary>
@@ -58,24 +66,26 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
                 Path.Combine(InstallRoot, "pelnevel_native.dll"));
         }
 
+        /// <summary>
+        /// The plugin with the collaborators that its public constructor creates, but for those
+        /// handed in.
+        /// </summary>
         internal PluginEntry CreateEntry(
             INativeCompilerSessionFactory factory = null,
-            IIdentityVerifier verifier = null,
             IPluginBootstrapEvidenceSink bootstrap = null,
             IPluginLifecycleEvidenceSink lifecycle = null,
-            string stockTypeOverride = null,
             string installName = null)
         {
             return new PluginEntry(
                 new PerUserProductSupportRootResolver(LocalAppData),
-                verifier ?? new FileIdentityVerifier(),
+                new FileIdentityVerifier(),
                 typeof(NWN2Toolset.NWN2ToolsetMainForm),
-                Scripts,
-                Diagnostics,
-                lifecycle ?? Lifecycle,
+                new ToolsetScriptResourceSource(),
+                new ToolsetDiagnosticSink(),
+                lifecycle ?? new FilePluginLifecycleEvidenceSink(),
                 factory ?? new NativeCompilerSessionFactory(),
                 bootstrap ?? NullPluginBootstrapEvidenceSink.Instance,
-                stockTypeOverride,
+                null,
                 null,
                 () => installName ?? InstallName);
         }
@@ -97,6 +107,14 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
             Directory.CreateDirectory(scratch);
             Environment.CurrentDirectory = scratch;
             return scratch;
+        }
+
+        private static string CreateModule()
+        {
+            string module = Path.Combine(Scratch, "module");
+            Directory.CreateDirectory(module);
+            ResourceManager.Instance.AddRepository(new DirectoryResourceRepository(module));
+            return module;
         }
     }
 
@@ -122,14 +140,6 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
             Invocations.Add(invocationEvent + "/" + reason);
             return Accept;
         }
-    }
-
-    internal sealed class RecordingDiagnosticSink : IDiagnosticSink
-    {
-        internal readonly List<string> Errors = new List<string>();
-        public void Information(string message) {}
-        public void Warning(string message) {}
-        public void Error(string message) { Errors.Add(message); }
     }
 
     internal sealed class MemoryScriptSource : IScriptResourceSource

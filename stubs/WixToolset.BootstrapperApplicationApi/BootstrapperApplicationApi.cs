@@ -4,17 +4,17 @@
 // error, the process ended on Quit). It installs nothing.
 namespace WixToolset.BootstrapperApplicationApi;
 
-public enum Display { Unknown, Embedded, None, Passive, Full }
-public enum LaunchAction { Unknown, Help, Layout, Uninstall, Cache, Install, Modify, Repair, UpdateReplace, UpdateReplaceEmbedded }
-public enum RelationType { None, Detect, Upgrade, Addon, Patch, DependentAddon, DependentPatch, Update, ChainPackage }
-public enum RequestState { None, ForceAbsent, Absent, Cache, Present, ForcePresent, Repair }
-public enum FeatureState { Unknown, Absent, Advertised, Local, Source }
-public enum ApplyRestart { None, RestartRequired, RestartInitiated }
-public enum BundleScope { Default, PerMachine, PerUser }
-public enum LogLevel { None, Standard, Verbose, Debug, Error }
-public enum Result { Error = -1, None, Ok, Cancel, Abort, Retry, Ignore, Yes, No, Close, Help, TryAgain, Continue }
+public enum Display { None, Full }
+public enum LaunchAction { Uninstall, Install, Repair }
+public enum RelationType { None, Upgrade }
+public enum RequestState { None, ForcePresent }
+public enum FeatureState { Absent, Local }
+public enum ApplyRestart { None }
+public enum BundleScope { PerMachine }
+public enum LogLevel { Standard }
+public enum Result { Cancel }
 #pragma warning disable CA1707, IDE1006
-public enum BOOTSTRAPPER_MSI_FILE_VERSIONING { Missing, Older, Equal, All }
+public enum BOOTSTRAPPER_MSI_FILE_VERSIONING { Equal }
 #pragma warning restore CA1707, IDE1006
 
 public interface IEngine
@@ -27,10 +27,6 @@ public interface IEngine
     string GetVariableString(string name);
     void SetVariableString(string name, string value, bool formatted);
     string GetRelatedBundleVariable(string bundleId, string name);
-}
-
-public interface IBootstrapperApplication
-{
 }
 
 public sealed class Command(Display display, LaunchAction action, RelationType relation)
@@ -69,9 +65,8 @@ public class DetectRelatedBundleEventArgs(string productCode, RelationType relat
     public bool MissingFromCache { get; } = missingFromCache;
 }
 
-public class PlanRelatedBundleEventArgs(string bundleId, RequestState state) : EventArgs
+public class PlanRelatedBundleEventArgs(RequestState state) : EventArgs
 {
-    public string BundleId { get; } = bundleId;
     public RequestState State { get; set; } = state;
 }
 
@@ -138,7 +133,7 @@ public class ExecuteMsiMessageEventArgs(string message) : EventArgs
     public string Message { get; } = message;
 }
 
-public abstract class BootstrapperApplication : IBootstrapperApplication
+public abstract class BootstrapperApplication
 {
     protected IEngine engine = null!;
 
@@ -179,17 +174,15 @@ public abstract class BootstrapperApplication : IBootstrapperApplication
 public static class ManagedBootstrapperApplication
 {
     /// <summary>
-    /// Reads the action and display from the command line (-uninstall, -repair, -modify, -layout;
-    /// -quiet, -passive), then creates and runs the application on the plain engine.
+    /// Reads the action and display from the command line (-uninstall, -repair; -quiet), then
+    /// creates and runs the application on the plain engine.
     /// </summary>
-    public static void Run(IBootstrapperApplication application)
+    public static void Run(BootstrapperApplication application)
     {
         var args = Environment.GetCommandLineArgs().Skip(1).Select(a => a.TrimStart('-', '/').ToLowerInvariant()).ToHashSet();
-        var action = args.Contains("uninstall") ? LaunchAction.Uninstall : args.Contains("repair") ? LaunchAction.Repair
-            : args.Contains("modify") ? LaunchAction.Modify : args.Contains("layout") ? LaunchAction.Layout : LaunchAction.Install;
-        var display = args.Contains("quiet") ? Display.None : args.Contains("passive") ? Display.Passive : Display.Full;
-        var app = (BootstrapperApplication)application;
-        app.Start(new PlainEngine(app), new Command(display, action, RelationType.None));
+        var action = args.Contains("uninstall") ? LaunchAction.Uninstall : args.Contains("repair") ? LaunchAction.Repair : LaunchAction.Install;
+        var display = args.Contains("quiet") ? Display.None : Display.Full;
+        application.Start(new PlainEngine(application), new Command(display, action, RelationType.None));
     }
 
     private sealed class PlainEngine(BootstrapperApplication application) : IEngine

@@ -34,6 +34,7 @@ typedef struct unit {
     pelnevel_resource_callback callback;
     void *context;
     int callback_failed;
+    int entry;
 } unit;
 
 static void append(uint8_t **buffer, size_t *length, const void *data, size_t size)
@@ -64,8 +65,11 @@ static int is_included(unit *u, const char *name)
     return 0;
 }
 
-/* Walks one source: includes, braces outside comments and strings, and the line count for the NDB. */
-static void scan(unit *u, const char *file, const uint8_t *text, size_t length)
+static int entry_at(const uint8_t *text, size_t length, size_t i);
+
+/* Walks one source: includes, braces and (in the primary source) entry points outside comments
+ * and strings, and the line count for the NDB. */
+static void scan(unit *u, const char *file, const uint8_t *text, size_t length, int primary)
 {
     int depth = 0, line = 1, at_line_start = 1;
     char entry[128];
@@ -102,7 +106,7 @@ static void scan(unit *u, const char *file, const uint8_t *text, size_t length)
                     if (status == 0) {
                         u->includes[u->result.include_count++] = strdup(name);
                         append(&u->ncs, &u->ncs_length, content, content_length);
-                        scan(u, name, content, content_length);
+                        scan(u, name, content, content_length, 0);
                     } else if (status == 1) {
                         diagnose(u, 2, file, line, "include file not found: ", name);
                     } else {
@@ -115,6 +119,7 @@ static void scan(unit *u, const char *file, const uint8_t *text, size_t length)
             i--; continue;
         }
         if (!isspace((unsigned char)c)) at_line_start = 0;
+        if (primary && entry_at(text, length, i)) u->entry = 1;
         if (c == '{') depth++;
         if (c == '}' && --depth < 0) { diagnose(u, 2, file, line, "unmatched '}'", NULL); depth = 0; }
     }
@@ -123,23 +128,21 @@ static void scan(unit *u, const char *file, const uint8_t *text, size_t length)
     append((uint8_t **)&u->ndb, &u->ndb_length, entry, strlen(entry));
 }
 
-/* True when the text declares an entry point: void main( or int StartingConditional(. */
-static int has_entry_point(const uint8_t *text, size_t length)
+/* True when an entry point starts at text[i]: void main( or int StartingConditional(. */
+static int entry_at(const uint8_t *text, size_t length, size_t i)
 {
     static const char *const words[2][2] = { { "void", "main" }, { "int", "StartingConditional" } };
-    for (size_t i = 0; i < length; i++) {
-        for (int w = 0; w < 2; w++) {
-            size_t a = strlen(words[w][0]), b = strlen(words[w][1]), j = i;
-            if ((i > 0 && (isalnum(text[i - 1]) || text[i - 1] == '_')) || length - j < a ||
-                strncmp((const char *)text + j, words[w][0], a) != 0) continue;
-            j += a;
-            if (j >= length || !isspace(text[j])) continue;
-            while (j < length && isspace(text[j])) j++;
-            if (length - j < b || strncmp((const char *)text + j, words[w][1], b) != 0) continue;
-            j += b;
-            while (j < length && isspace(text[j])) j++;
-            if (j < length && text[j] == '(') return 1;
-        }
+    for (int w = 0; w < 2; w++) {
+        size_t a = strlen(words[w][0]), b = strlen(words[w][1]), j = i;
+        if ((i > 0 && (isalnum(text[i - 1]) || text[i - 1] == '_')) || length - j < a ||
+            strncmp((const char *)text + j, words[w][0], a) != 0) continue;
+        j += a;
+        if (j >= length || !isspace(text[j])) continue;
+        while (j < length && isspace(text[j])) j++;
+        if (length - j < b || strncmp((const char *)text + j, words[w][1], b) != 0) continue;
+        j += b;
+        while (j < length && isspace(text[j])) j++;
+        if (j < length && text[j] == '(') return 1;
     }
     return 0;
 }
@@ -179,13 +182,13 @@ EXPORT uint32_t pelnevel_compile(void *handle, const char *name, const uint8_t *
     u->context = context;
     append(&u->ncs, &u->ncs_length, header, sizeof header - 1);
     append(&u->ncs, &u->ncs_length, source, source_length);
-    scan(u, name, source, source_length);
+    scan(u, name, source, source_length, 1);
     if (u->callback_failed) { free_unit(u); return 5; }
     u->result.diagnostics = u->diagnostics;
     u->result.includes = (const char *const *)u->includes;
     if (u->result.diagnostic_count > 0) {
         u->result.disposition = 0;
-    } else if (has_entry_point(source, source_length)) {
+    } else if (u->entry) {
         u->result.disposition = 1;
         if (flags & PELNEVEL_FLAG_OPTIMIZE) append(&u->ncs, &u->ncs_length, "O", 1);
         u->result.ncs = u->ncs;
