@@ -303,7 +303,7 @@ internal sealed class ServicingEnvironment : ISetupEnvironment
                     // A missing editor is thrown so it ends in the same RecoveryRequired result.
                     if (this.code == null)
                         throw new IOException("Supported VS Code is unavailable.");
-                    progress.Report("Installing Visual Studio Code Extension");
+                    loggedProgress.Report("Installing Visual Studio Code Extension");
                     // The package is checked against the hash listed for it in the expected
                     // product payload.
                     await this.extension.InstallAsync(this.code,

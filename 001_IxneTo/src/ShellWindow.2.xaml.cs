@@ -326,7 +326,7 @@ public partial class ShellWindow : Window
             validation?.Cancel();
             validation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             var cancellation = validation;
-            selectionFinished = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var finished = selectionFinished = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             selecting = true;
             selectingDetectedGame = detectedSelection;
             ValidatePage();
@@ -358,7 +358,7 @@ public partial class ShellWindow : Window
             finally
             {
                 // Only the run that is still current clears the selecting state; superseded runs
-                // only release their wait.
+                // only release their own wait.
                 if (validation == cancellation)
                 {
                     validation = null;
@@ -366,7 +366,7 @@ public partial class ShellWindow : Window
                     ValidatePage();
                 }
                 cancellation.Dispose();
-                selectionFinished.TrySetResult(true);
+                finished.TrySetResult(true);
             }
         }
         ValidatePage();

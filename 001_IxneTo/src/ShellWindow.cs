@@ -376,7 +376,7 @@ public partial class ShellWindow : Window
         var path = Production?.LogPath;
         if (path is not null && File.Exists(path))
         {
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
         }
     }
 

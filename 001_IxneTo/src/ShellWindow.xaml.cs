@@ -408,7 +408,7 @@ public partial class ShellWindow : Window
         var log = Production?.LogPath;
         // The log path may be set before the file exists, so check before launching it.
         if (log != null && File.Exists(log))
-            Process.Start(new ProcessStartInfo(log) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(log) { UseShellExecute = true })?.Dispose();
     }
 
     void InitializeServicingPresentation()

@@ -15,13 +15,14 @@ internal static class UninstallCoordinator
         if (user is null) return await machine();
         var removed = false;
         var cancelled = 0;
+        ServicingResult? result = null;
         try
         {
             await user("remove", "removed");
             removed = true;
             cancellation.ThrowIfCancellationRequested();
             await user("machine", "machine-ready");
-            var result = await machine();
+            result = await machine();
             // On RecoveryRequired the extension is neither committed nor restored, so the user
             // side stays removed.
             if (result.Outcome == ServicingOutcome.RecoveryRequired) return result;
@@ -29,10 +30,10 @@ internal static class UninstallCoordinator
                 result.Outcome == ServicingOutcome.Succeeded ? "committed" : "restored");
             return result;
         }
-        catch (OperationCanceledException) when (removed)
+        catch (OperationCanceledException) when (removed && result is null)
         {
-            // Only cancellation after removal takes this path and restores the extension;
-            // cancellation before removal falls to the general catch.
+            // Only cancellation after removal and before machine removal returns takes this path
+            // and restores the extension; any other cancellation falls to the general catch.
             cancelled = 1;
         }
         catch (Exception error)

@@ -208,7 +208,7 @@ public sealed class SetupOrchestration(ICompilerSetupClient compiler,Func<bool> 
         {
             cancellation.ThrowIfCancellationRequested();
             // Progress is reported only after validation succeeds.
-            var validated=await compiler.ValidateAsync(selectedRoot!,cancellation);progress?.Report(PreparingStage);
+            var validated=await compiler.ValidateAsync(selectedRoot??throw new InvalidDataException("No game installation was selected."),cancellation);progress?.Report(PreparingStage);
             await compiler.PrepareAsync(validated.Root,supportRoot,cancellation);
             return new PreparationResult(true,"Script SDK is ready.","");
         }

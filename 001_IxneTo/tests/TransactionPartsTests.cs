@@ -75,7 +75,7 @@ public class TransactionPartsTests
     private static Func<string, string, Task> User(List<string> sent, string? failAt = null) => (command, expected) =>
     {
         sent.Add(command);
-        return command == failAt ? Task.FromException(new IOException(command)) : Task.CompletedTask;
+        return command == failAt ? Task.FromException(new OperationCanceledException(command)) : Task.CompletedTask;
     };
 
     private static Func<Task<ServicingResult>> Machine(ServicingOutcome outcome) => () => Task.FromResult(new ServicingResult(outcome, "", ""));
@@ -94,6 +94,11 @@ public class TransactionPartsTests
         sent.Clear();
         Assert.Equal(ServicingOutcome.RecoveryRequired, (await UninstallCoordinator.RunAsync(User(sent, "remove"), Machine(ServicingOutcome.Succeeded), default)).Outcome);
         Assert.Equal(["remove"], sent);
+
+        // The helper's deadline ends the commit after machine removal: nothing is restored.
+        sent.Clear();
+        Assert.Equal(ServicingOutcome.RecoveryRequired, (await UninstallCoordinator.RunAsync(User(sent, "commit"), Machine(ServicingOutcome.Succeeded), default)).Outcome);
+        Assert.Equal(["remove", "machine", "commit"], sent);
 
         sent.Clear();
         using var cancelled = new CancellationTokenSource();

@@ -367,6 +367,10 @@ namespace NWN2ScriptCompiler.ToolsetPlugin {
                             _adapter = null;
                             _hook = null;
                         }
+                        else {
+                            _adapter = adapter;
+                            _hook = hook;
+                        }
                     } catch {}
                 }
                 // A failure before contract acceptance counts as a rejection as well as an
@@ -537,7 +541,8 @@ namespace NWN2ScriptCompiler.ToolsetPlugin {
             if (_menuItem == null) return;
             try {
                 _menuItem.Enabled = enabled;
-                _menuItem.Text = PluginDisplayName;
+                _menuItem.Text = LoadState == PluginLoadState.Inactive
+                    ? InactiveMenuText : PluginDisplayName;
                 _menuItem.Checked = CompilerEnabled;
             } catch {}
         }

@@ -87,7 +87,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin.Tests
             Assert.Equal(PluginLoadState.Inactive, entry.LoadState);
             Assert.Equal(code, entry.LoadFailureCode);
             Assert.Equal(text + " [" + code + "]", entry.LoadFailureDiagnostic);
-            Assert.Equal("Legends Script Compiler (inactive " + code + ")", entry.InactiveMenuText);
+            Assert.Equal("Legends Script Compiler (inactive " + code + ")", entry.PluginMenuItem.Text);
             Assert.False(entry.PluginMenuItem.Enabled);
             Assert.Same(stock, PluginFixture.Slot);
         }
