@@ -15,16 +15,16 @@ namespace IxneTo;
 
 public static class VisualStudioCodeDetection
 {
-    public static Boolean IsAvailable()
+    public static bool IsAvailable()
         => Find() is not null;
 
-    public static CodeInstallation? Find(String? ownedExecutable = null)
+    public static CodeInstallation? Find(string? ownedExecutable = null)
     {
         // If an owned executable is given, only that path is checked.
         foreach (var path in ownedExecutable is null ? Candidates() : [ownedExecutable])
         {
             if (!Path.IsPathFullyQualified(path) || !File.Exists(path)
-                || !String.Equals(Path.GetFileName(path), "Code.exe", StringComparison.OrdinalIgnoreCase))
+                || !string.Equals(Path.GetFileName(path), "Code.exe", StringComparison.OrdinalIgnoreCase))
                 continue;
             var directory = Path.GetDirectoryName(Path.GetFullPath(path))!;
             var info = FileVersionInfo.GetVersionInfo(path);
@@ -59,12 +59,12 @@ public static class VisualStudioCodeDetection
     /// Checks only the file name and existence, with no version or launcher check. fileExists can
     /// be swapped in for tests.
     /// </summary>
-    public static Boolean IsAvailable(IEnumerable<String> candidates, Func<String, Boolean> fileExists)
+    public static bool IsAvailable(IEnumerable<string> candidates, Func<string, bool> fileExists)
         => candidates.Any(path => Path.IsPathFullyQualified(path)
-            && String.Equals(Path.GetFileName(path), "Code.exe", StringComparison.OrdinalIgnoreCase)
+            && string.Equals(Path.GetFileName(path), "Code.exe", StringComparison.OrdinalIgnoreCase)
             && fileExists(path));
 
-    private static IEnumerable<String> Candidates()
+    private static IEnumerable<string> Candidates()
     {
         foreach (var root in new[]
         {
@@ -72,13 +72,13 @@ public static class VisualStudioCodeDetection
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
         })
-            if (!String.IsNullOrEmpty(root)) yield return Path.Combine(root, "Microsoft VS Code", "Code.exe");
+            if (!string.IsNullOrEmpty(root)) yield return Path.Combine(root, "Microsoft VS Code", "Code.exe");
 
         foreach (var hive in new[] { Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryHive.LocalMachine })
             foreach (var view in new[] { Microsoft.Win32.RegistryView.Registry64, Microsoft.Win32.RegistryView.Registry32 })
             {
                 var value = ReadAppPath(hive, view);
-                if (!String.IsNullOrWhiteSpace(value)) yield return value.Trim().Trim('"');
+                if (!string.IsNullOrWhiteSpace(value)) yield return value.Trim().Trim('"');
             }
 
         foreach (var entry in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(';'))
@@ -88,19 +88,19 @@ public static class VisualStudioCodeDetection
             yield return Path.Combine(directory, "Code.exe");
             // code.cmd sits in bin, so a PATH entry such as …\Microsoft VS Code\bin also yields
             // …\Microsoft VS Code\Code.exe.
-            if (String.Equals(Path.GetFileName(directory.TrimEnd('\\', '/')), "bin", StringComparison.OrdinalIgnoreCase)
+            if (string.Equals(Path.GetFileName(directory.TrimEnd('\\', '/')), "bin", StringComparison.OrdinalIgnoreCase)
                 && Path.GetDirectoryName(directory.TrimEnd('\\', '/')) is { } root)
                 yield return Path.Combine(root, "Code.exe");
         }
     }
 
-    private static String? ReadAppPath(Microsoft.Win32.RegistryHive hive, Microsoft.Win32.RegistryView view)
+    private static string? ReadAppPath(Microsoft.Win32.RegistryHive hive, Microsoft.Win32.RegistryView view)
     {
         try
         {
             using var root = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view);
             using var key = root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\Code.exe");
-            return key?.GetValue(null) as String;
+            return key?.GetValue(null) as string;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException) { return null; }
     }
@@ -108,7 +108,7 @@ public static class VisualStudioCodeDetection
 
 public static class ReadyComponentSummary
 {
-    public static IReadOnlyList<CompletionComponent> Create(Boolean includeVisualStudioCode)
+    public static IReadOnlyList<CompletionComponent> Create(bool includeVisualStudioCode)
     {
         var components = new List<CompletionComponent>
         {
@@ -120,16 +120,16 @@ public static class ReadyComponentSummary
     }
 }
 
-sealed class OwnedExtensionUninstall(ExtensionServicing extension, CodeInstallation? code, String receiptPath, String vsix, String backupDirectory)
+sealed class OwnedExtensionUninstall(ExtensionServicing extension, CodeInstallation? code, string receiptPath, string vsix, string backupDirectory)
 {
     private readonly ExtensionServicing extension = extension;
     private readonly CodeInstallation? code = code;
-    private readonly String receiptPath = receiptPath, vsix = vsix, backupDirectory = backupDirectory;
+    private readonly string receiptPath = receiptPath, vsix = vsix, backupDirectory = backupDirectory;
     private ExtensionReceipt? prior;
-    private String? receipt;
-    private Boolean wasPresent, attempted, finished;
+    private string? receipt;
+    private bool wasPresent, attempted, finished;
 
-    internal Boolean MachineStarted { get; private set; }
+    internal bool MachineStarted { get; private set; }
 
     internal async Task RemoveAsync(CancellationToken token)
     {

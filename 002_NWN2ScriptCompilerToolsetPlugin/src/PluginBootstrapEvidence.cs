@@ -80,7 +80,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
 
     internal sealed class PluginBootstrapEvidenceException : Exception
     {
-        internal PluginBootstrapEvidenceException(String message)
+        internal PluginBootstrapEvidenceException(string message)
             : base(message)
         {
         }
@@ -103,17 +103,17 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
         {
         }
 
-        public Boolean RecordStage(PluginActivationStage stage)
+        public bool RecordStage(PluginActivationStage stage)
         {
             return true;
         }
 
-        public Boolean RecordConfiguredEvidenceHandoff()
+        public bool RecordConfiguredEvidenceHandoff()
         {
             return true;
         }
 
-        public Boolean RecordFailure(PluginActivationFailure failure)
+        public bool RecordFailure(PluginActivationFailure failure)
         {
             return true;
         }
@@ -122,25 +122,25 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
     [DataContract]
     internal sealed class PluginBootstrapEvidenceRecord
     {
-        [DataMember(Order = 1)] public String Schema { get; set; }
-        [DataMember(Order = 2)] public String SessionId { get; set; }
-        [DataMember(Order = 3)] public Int32 ProcessId { get; set; }
-        [DataMember(Order = 4)] public String ProcessStartUtc { get; set; }
-        [DataMember(Order = 5)] public Int32 Sequence { get; set; }
-        [DataMember(Order = 6)] public String Event { get; set; }
+        [DataMember(Order = 1)] public string Schema { get; set; }
+        [DataMember(Order = 2)] public string SessionId { get; set; }
+        [DataMember(Order = 3)] public int ProcessId { get; set; }
+        [DataMember(Order = 4)] public string ProcessStartUtc { get; set; }
+        [DataMember(Order = 5)] public int Sequence { get; set; }
+        [DataMember(Order = 6)] public string Event { get; set; }
         /// <summary>
         /// Optional members are left out of the JSON when null, so each event line carries only the
         /// fields it sets.
         /// </summary>
-        [DataMember(Order = 7, EmitDefaultValue = false)] public String Stage { get; set; }
-        [DataMember(Order = 8, EmitDefaultValue = false)] public String Code { get; set; }
-        [DataMember(Order = 9, EmitDefaultValue = false)] public String ExceptionType { get; set; }
-        [DataMember(Order = 10, EmitDefaultValue = false)] public Int32? HResult { get; set; }
-        [DataMember(Order = 11, EmitDefaultValue = false)] public String Message { get; set; }
-        [DataMember(Order = 12, EmitDefaultValue = false)] public String Context { get; set; }
-        [DataMember(Order = 13)] public String Utc { get; set; }
-        [DataMember(Order = 14, EmitDefaultValue = false)] public String ResolverSource { get; set; }
-        [DataMember(Order = 15, EmitDefaultValue = false)] public String PathClassification { get; set; }
+        [DataMember(Order = 7, EmitDefaultValue = false)] public string Stage { get; set; }
+        [DataMember(Order = 8, EmitDefaultValue = false)] public string Code { get; set; }
+        [DataMember(Order = 9, EmitDefaultValue = false)] public string ExceptionType { get; set; }
+        [DataMember(Order = 10, EmitDefaultValue = false)] public int? HResult { get; set; }
+        [DataMember(Order = 11, EmitDefaultValue = false)] public string Message { get; set; }
+        [DataMember(Order = 12, EmitDefaultValue = false)] public string Context { get; set; }
+        [DataMember(Order = 13)] public string Utc { get; set; }
+        [DataMember(Order = 14, EmitDefaultValue = false)] public string ResolverSource { get; set; }
+        [DataMember(Order = 15, EmitDefaultValue = false)] public string PathClassification { get; set; }
     }
 
     /// <summary>
@@ -150,29 +150,29 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
     internal sealed class FilePluginBootstrapEvidenceSink
         : IPluginBootstrapEvidenceSink
     {
-        private const String EvidenceSchema = "nwn2ee-toolset-plugin-bootstrap-v3";
+        private const string EvidenceSchema = "nwn2ee-toolset-plugin-bootstrap-v3";
         /// <summary>
         /// Caps the Context field at 8192 characters; the chain itself stops after 8 exceptions.
         /// </summary>
-        private const Int32 MaximumContextLength = 8192;
+        private const int MaximumContextLength = 8192;
         private static readonly UTF8Encoding Utf8NoBom = new UTF8Encoding(false);
 
         private readonly IPluginSupportRootResolver _supportRootResolver;
-        private readonly String _sessionId;
-        private readonly Int32 _processId;
-        private readonly String _processStartUtc;
-        private readonly String _processFileTimestamp;
-        private readonly Object _sync = new Object();
-        private String _evidencePath;
-        private String _lastFailureDiagnostic;
-        private Int32 _sequence;
+        private readonly string _sessionId;
+        private readonly int _processId;
+        private readonly string _processStartUtc;
+        private readonly string _processFileTimestamp;
+        private readonly object _sync = new object();
+        private string _evidencePath;
+        private string _lastFailureDiagnostic;
+        private int _sequence;
 
         internal FilePluginBootstrapEvidenceSink()
             : this(new PerUserProductSupportRootResolver(), null, null, null)
         {
         }
 
-        internal FilePluginBootstrapEvidenceSink(String localApplicationDataRoot)
+        internal FilePluginBootstrapEvidenceSink(string localApplicationDataRoot)
             : this(new PerUserProductSupportRootResolver(localApplicationDataRoot), null, null, null)
         {
         }
@@ -184,9 +184,9 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
 
         internal FilePluginBootstrapEvidenceSink(
             IPluginSupportRootResolver supportRootResolver,
-            Int32? processId,
+            int? processId,
             DateTime? processStartUtc,
-            String sessionId)
+            string sessionId)
         {
             _supportRootResolver = supportRootResolver
                 ?? throw new ArgumentNullException("supportRootResolver");
@@ -206,28 +206,28 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
             }
         }
 
-        internal String EvidencePath
+        internal string EvidencePath
         {
             get { lock (_sync) { return _evidencePath; } }
         }
 
-        internal String LastFailureDiagnostic
+        internal string LastFailureDiagnostic
         {
             get { lock (_sync) { return _lastFailureDiagnostic; } }
         }
 
         public void Initialize()
         {
-            String root = _supportRootResolver.Resolve();
-            if (String.IsNullOrWhiteSpace(root))
+            string root = _supportRootResolver.Resolve();
+            if (string.IsNullOrWhiteSpace(root))
             {
                 throw new PluginBootstrapEvidenceException(
                     "The bootstrap evidence root is unavailable.");
             }
-            String evidenceDirectory = Path.Combine(root, "Evidence");
+            string evidenceDirectory = Path.Combine(root, "Evidence");
             // Runs before the lock; creating an existing directory does nothing.
             Directory.CreateDirectory(evidenceDirectory);
-            String evidenceName = String.Format(
+            string evidenceName = string.Format(
                 CultureInfo.InvariantCulture,
                 "NWN2ScriptCompiler.ToolsetPlugin.bootstrap.process-{0}.{1}.{2}.jsonl",
                 _processId,
@@ -282,7 +282,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
             }
         }
 
-        public Boolean RecordStage(PluginActivationStage stage)
+        public bool RecordStage(PluginActivationStage stage)
         {
             lock (_sync)
             {
@@ -294,7 +294,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
             }
         }
 
-        public Boolean RecordConfiguredEvidenceHandoff()
+        public bool RecordConfiguredEvidenceHandoff()
         {
             lock (_sync)
             {
@@ -306,7 +306,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
             }
         }
 
-        public Boolean RecordFailure(PluginActivationFailure failure)
+        public bool RecordFailure(PluginActivationFailure failure)
         {
             if (failure == null)
             {
@@ -322,7 +322,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
                     Stage = failure.Stage.ToString(),
                     Code = failure.Code,
                     ExceptionType = exception == null ? null : exception.GetType().FullName,
-                    HResult = exception == null ? (Int32?)null : exception.HResult,
+                    HResult = exception == null ? (int?)null : exception.HResult,
                     Message = exception == null
                         ? null
                         : "Activation failed; path-bearing text was omitted.",
@@ -336,7 +336,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
         /// Records only type names, HResults and contract fields, never message text, so file paths
         /// stay out of the log.
         /// </summary>
-        private static String SanitizedExceptionChain(Exception exception)
+        private static string SanitizedExceptionChain(Exception exception)
         {
             if (exception == null)
             {
@@ -345,7 +345,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
 
             StringBuilder result = new StringBuilder();
             Exception current = exception;
-            for (Int32 depth = 0; current != null && depth < 8; current = current.InnerException, depth++)
+            for (int depth = 0; current != null && depth < 8; current = current.InnerException, depth++)
             {
                 if (result.Length > 0)
                 {
@@ -355,13 +355,13 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
                 result.Append("(HResult=0x");
                 // Casting to unsigned gives the usual eight-digit form, for example -2147024894
                 // becomes 0x80070002.
-                result.Append(((UInt32)current.HResult).ToString("X8", CultureInfo.InvariantCulture));
+                result.Append(((uint)current.HResult).ToString("X8", CultureInfo.InvariantCulture));
                 result.Append(')');
                 PluginActivationContractException contract =
                     current as PluginActivationContractException;
                 if (contract != null
-                    && !String.IsNullOrWhiteSpace(contract.LogicalComponent)
-                    && !String.IsNullOrWhiteSpace(contract.FailureClass))
+                    && !string.IsNullOrWhiteSpace(contract.LogicalComponent)
+                    && !string.IsNullOrWhiteSpace(contract.FailureClass))
                 {
                     result.Append("[Component=");
                     result.Append(contract.LogicalComponent);
@@ -376,7 +376,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
         /// <summary>
         /// Callers must hold _sync; the sequence number and file appends rely on it.
         /// </summary>
-        private Boolean Append(PluginBootstrapEvidenceRecord record)
+        private bool Append(PluginBootstrapEvidenceRecord record)
         {
             if (_evidencePath == null)
             {
@@ -403,7 +403,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
                     serializer.WriteObject(buffer, record);
                     // Each record is serialized in full before the file is opened, so a
                     // serialization error never leaves a partial line.
-                    String serialized = Utf8NoBom.GetString(buffer.ToArray());
+                    string serialized = Utf8NoBom.GetString(buffer.ToArray());
                     // The file is reopened for every record and flushed to disk, so each line is
                     // durable before the next stage runs.
                     using (FileStream handle = new FileStream(
@@ -429,9 +429,9 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
             }
         }
 
-        private static String Bound(String value, Int32 maximumLength)
+        private static string Bound(string value, int maximumLength)
         {
-            if (String.IsNullOrEmpty(value) || value.Length <= maximumLength)
+            if (string.IsNullOrEmpty(value) || value.Length <= maximumLength)
             {
                 return value;
             }
