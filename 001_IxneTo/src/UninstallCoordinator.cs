@@ -14,7 +14,7 @@ internal static class UninstallCoordinator
         // With no user session there is no extension to coordinate, so only the machine step runs.
         if (user is null) return await machine();
         var removed = false;
-        var cancelled = 0;
+        var cancelled = false;
         ServicingResult? result = null;
         try
         {
@@ -34,13 +34,13 @@ internal static class UninstallCoordinator
         {
             // Only cancellation after removal and before machine removal returns takes this path
             // and restores the extension; any other cancellation falls to the general catch.
-            cancelled = 1;
+            cancelled = true;
         }
         catch (Exception error)
         {
             return Recovery(error);
         }
-        if (cancelled == 1) try
+        if (cancelled) try
         {
             await user("restore", "restored");
             return new ServicingResult(ServicingOutcome.Cancelled, "Uninstall cancelled; the managed extension was restored.", "");

@@ -34,9 +34,8 @@ public static class VisualStudioCodeDetection
 
             var launcherPath = Path.Combine(directory, "bin", "code.cmd");
             if (!File.Exists(launcherPath)) continue;
-            var info0 = new FileInfo(launcherPath);
             // Caps the launcher at 16 KiB before reading it whole.
-            if (info0.Length > 16 * 1024) continue;
+            if (new FileInfo(launcherPath).Length > 16 * 1024) continue;
             var launcher = File.ReadAllText(launcherPath);
             // Matches a quoted "%~dp0..\…cli.js". The path is relative to the install directory,
             // e.g. "%~dp0..\resources\app\out\cli.js" gives directory\resources\app\out\cli.js.

@@ -804,9 +804,8 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
                 value => value.ResRef.Value,
                 StringComparer.OrdinalIgnoreCase))
             {
-                var selectedEntry = entry;
-                var selectedLogicalName = selectedEntry.ResRef.Value;
-                var selectedRepository = selectedEntry.Repository;
+                var selectedLogicalName = entry.ResRef.Value;
+                var selectedRepository = entry.Repository;
                 // Every descriptor has precedence 0; the winner is already decided by the
                 // structural scan order.
                 yield return new ScriptResourceDescriptor(
@@ -817,12 +816,12 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
                         // moved, retyped or renamed during the request fails instead of returning
                         // the wrong content.
                         ValidateWinnerIdentity(
-                            selectedEntry,
+                            entry,
                             selectedRepository,
                             selectedLogicalName);
-                        byte[] content = ReadEntry(selectedEntry);
+                        byte[] content = ReadEntry(entry);
                         ValidateWinnerIdentity(
-                            selectedEntry,
+                            entry,
                             selectedRepository,
                             selectedLogicalName);
                         return content;
