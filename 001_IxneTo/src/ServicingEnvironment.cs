@@ -152,10 +152,7 @@ internal sealed class ServicingEnvironment : ISetupEnvironment
             return this.updateSelection != null &&
                 ProductState.SamePath(value, this.Installed.GameRoot)
                 ? null
-                : "Setup cannot update because the currently configured NWN2 " +
-                "installation could not be validated. Use the installed version's " +
-                "maintenance Change NWN2 installation option to correct the " +
-                "configuration, then retry this update.";
+                : UpdateConfiguration.InvalidMessage;
         }
         // The change-specific check runs first. Discovery checks run only when it returns null.
         string validation = ChangeSelectionValidation.Validate(
@@ -329,10 +326,7 @@ internal sealed class ServicingEnvironment : ISetupEnvironment
             // Anything else gets the generic text, with full details kept.
             return this.Result = new ServicingResult(ServicingOutcome.Failed,
                 this.Mode == ServicingMode.Update &&
-                exception.Message == "Setup cannot update because the currently " +
-                "configured NWN2 installation could not be validated. Use the " +
-                "installed version's maintenance Change NWN2 installation " +
-                "option to correct the configuration, then retry this update."
+                exception.Message == UpdateConfiguration.InvalidMessage
                     ? exception.Message
                     : "Setup could not start. Review the details and try again.",
                 exception.ToString());

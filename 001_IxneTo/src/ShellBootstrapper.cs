@@ -328,7 +328,7 @@ internal sealed class ShellBootstrapper : BootstrapperApplication, IBurnOperatio
     protected override void OnPlanPackageBegin(PlanPackageBeginEventArgs args)
     {
         base.OnPlanPackageBegin(args);
-        if (args.PackageId == "ChangeHost") args.State = ChangePlan.UsesHost(plannedMode) ? RequestState.ForcePresent : RequestState.None;
+        if (args.PackageId == ChangePlan.PackageId) args.State = ChangePlan.UsesHost(plannedMode) ? RequestState.ForcePresent : RequestState.None;
         // The host does not invoke the MSI engine; CompilerMsi is skipped
         // for modes that do not use it. Keep planning authority in one place.
         else if (args.PackageId == "CompilerMsi" && !ChangePlan.UsesMsi(plannedMode)) args.State = RequestState.None;

@@ -692,7 +692,7 @@ public partial class ShellWindow : Window
 
     void ShowPage()
     {
-        UpdateIntroductionPage.Visibility = page == -3 ? Visibility.Visible : Visibility.Collapsed;
+        UpdateIntroductionPage.Visibility = page == ServicingPresentation.UpdateIntroductionPage ? Visibility.Visible : Visibility.Collapsed;
         WelcomePage.Visibility = page == 0 ? Visibility.Visible : Visibility.Collapsed;
         FolderPage.Visibility = page == 1 ? Visibility.Visible : Visibility.Collapsed;
         GamePage.Visibility = page == 2 ? Visibility.Visible : Visibility.Collapsed;
@@ -703,8 +703,8 @@ public partial class ShellWindow : Window
         FooterText.Margin = new Thickness(page == 5 ? 116 : 72, 0, 48, 137);
         PageTitle.Text = page switch
         {
-            -3 => "Update Available",
-            -2 => "Checking installation...",
+            ServicingPresentation.UpdateIntroductionPage => "Update Available",
+            ServicingPresentation.CheckingPage => "Checking installation...",
             0 => "Welcome to Legends NWN2:EE Script Compiler Setup",
             1 => "Choose Installation Folder",
             2 => "Locate Neverwinter Nights 2: EE",
@@ -718,8 +718,8 @@ public partial class ShellWindow : Window
         FooterDivider.Margin = new Thickness(48, 0, 48, page == 2 ? 120 : 184);
         FooterText.Text = page switch
         {
-            -3 => "Click Next to review the update.",
-            -2 => "Please wait while Setup checks the installed product.",
+            ServicingPresentation.UpdateIntroductionPage => "Click Next to review the update.",
+            ServicingPresentation.CheckingPage => "Please wait while Setup checks the installed product.",
             0 => "Click Next to begin setup.",
             1 => "Click Next to continue.",
             3 => "Click Install to begin setup. Setup will install the Legends NWN2:EE Script Compiler and configure the selected components. Components are only configured when available on this machine.",
@@ -770,7 +770,7 @@ public partial class ShellWindow : Window
         // Next is blocked while the installed product is still being checked or initialisation is
         // incomplete. A non-preview environment without servicing can never start from the ready
         // page.
-        NextButton.IsEnabled = page != -2 &&
+        NextButton.IsEnabled = page != ServicingPresentation.CheckingPage &&
             ((pageError == null && !selecting) || sameNewDetectedGame) &&
             (Production == null || Production.InitializationComplete) &&
             (!environment.IsPreview && Production == null ? page != 3 : true);
@@ -830,7 +830,7 @@ public partial class ShellWindow : Window
             ValidatePage();
             if (!NextButton.IsEnabled) return;
         }
-        if (page == -3)
+        if (page == ServicingPresentation.UpdateIntroductionPage)
         {
             page = 3;
             ShowPage();

@@ -17,7 +17,6 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
     /// </summary>
     internal sealed class NativeScriptCompilerAdapter : IScriptCompiler
     {
-        private const ushort ResNss = 2009;
         private readonly IScriptCompiler _stockCompiler;
         private readonly PluginRuntimeContract _settings;
         private readonly IScriptResourceSource _resourceSource;
@@ -370,7 +369,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
                 content = null;
                 try
                 {
-                    if (resourceType != ResNss || string.IsNullOrWhiteSpace(logicalName))
+                    if (resourceType != ToolsetScriptResourceSource.ResNss || string.IsNullOrWhiteSpace(logicalName))
                     {
                         return NativeResourceLoadStatus.NotFound;
                     }

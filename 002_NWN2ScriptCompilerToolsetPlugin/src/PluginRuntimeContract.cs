@@ -736,7 +736,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
     internal sealed class ToolsetScriptResourceSource :
         ILazyScriptResourceSource
     {
-        private const ushort ResNss = 2009;
+        internal const ushort ResNss = 2009;
 
         public System.Collections.Generic.IEnumerable<ScriptResourceCandidate> EnumerateScripts()
         {

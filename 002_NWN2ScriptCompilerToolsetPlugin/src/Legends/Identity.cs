@@ -5,7 +5,7 @@ namespace Legends
     internal static class ProductVersion
     {
         /// <summary>
-        /// Must match ProductVersion in CompilerProductIdentity.
+        /// CompilerProductIdentity.ProductVersion reads this value.
         /// </summary>
         internal const string Value = "1.1.3";
         internal const string Assembly = "1.1.3.0";
@@ -19,14 +19,13 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
     internal static class CompilerProductIdentity
     {
         internal const string ProductName = "Tarvel NWN2:EE Script Compiler";
-        internal const string ProductVersion = "1.1.3";
+        internal const string ProductVersion = Legends.ProductVersion.Value;
         internal const string ProductArchitecture = "64-bit";
         /// <summary>
-        /// Built from the product name, version and architecture above, and must be kept in step
-        /// with them.
+        /// Built from the product name, version and architecture above.
         /// </summary>
         internal const string DisplayName =
-            "Tarvel NWN2:EE Script Compiler 1.1.3 (64-bit)";
+            ProductName + " " + ProductVersion + " (" + ProductArchitecture + ")";
     }
 
     /// <summary>
