@@ -1,5 +1,3 @@
-using System.Runtime.Serialization.Json;
-
 namespace NWN2ScriptCompiler.ToolsetPlugin
 {
     /// <summary>

@@ -62,8 +62,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
                     "o",
                     CultureInfo.InvariantCulture);
                 // Compact stamp to the tick, e.g. 2024-03-05 14:07:09.1234567Z becomes
-                // 20240305T140709123456 7Z without the space, which keeps file names free of
-                // colons.
+                // 20240305T1407091234567Z, which keeps file names free of colons.
                 _processFileTimestamp = startUtc.ToString(
                     "yyyyMMdd'T'HHmmssfffffff'Z'",
                     CultureInfo.InvariantCulture);

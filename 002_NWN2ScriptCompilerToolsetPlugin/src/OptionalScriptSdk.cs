@@ -27,7 +27,8 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
         /// retried.
         /// </summary>
         private readonly Lazy<Dictionary<string, Resource>> _resources;
-internal OptionalScriptSdk(string root, string manifestHash)
+
+        internal OptionalScriptSdk(string root, string manifestHash)
         {
             _root = root;
             _manifestHash = manifestHash;

@@ -717,11 +717,11 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
             // more than one is treated as an incompatible host.
             var candidateFields = compilerOwnerType
                 .GetFields(
-                    System.Reflection.BindingFlags.Static |
-                    System.Reflection.BindingFlags.NonPublic)
+                    BindingFlags.Static |
+                    BindingFlags.NonPublic)
                 .Where(field =>
                     field.FieldType ==
-                    typeof(OEIShared.Utils.IScriptCompiler))
+                    typeof(IScriptCompiler))
                 .ToArray();
             if (candidateFields.Length != 1)
             {
@@ -738,7 +738,7 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
     {
         internal const ushort ResNss = 2009;
 
-        public System.Collections.Generic.IEnumerable<ScriptResourceCandidate> EnumerateScripts()
+        public IEnumerable<ScriptResourceCandidate> EnumerateScripts()
         {
             foreach (var descriptor in EnumerateScriptDescriptors())
             {
@@ -749,30 +749,30 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
             }
         }
 
-        public System.Collections.Generic.IEnumerable<ScriptResourceDescriptor>
+        public IEnumerable<ScriptResourceDescriptor>
             EnumerateScriptDescriptors()
         {
             return DiscoverScripts(
-                OEIShared.IO.ResourceManager.Instance.Repositories.Cast<
-                    OEIShared.IO.IResourceRepository>());
+                ResourceManager.Instance.Repositories.Cast<
+                    IResourceRepository>());
         }
 
-        internal static System.Collections.Generic.IEnumerable<ScriptResourceDescriptor>
+        internal static IEnumerable<ScriptResourceDescriptor>
             DiscoverScripts(
-                System.Collections.Generic.IEnumerable<OEIShared.IO.IResourceRepository>
+                IEnumerable<IResourceRepository>
                     repositories)
         {
             // The first repository kind listed wins a name clash over later kinds, because the
             // seen set keeps only the first ResRef it meets.
             var structuralOrder = new[]
             {
-                typeof(OEIShared.IO.ERFResourceRepository),
-                typeof(OEIShared.IO.DirectoryResourceRepository),
-                typeof(OEIShared.IO.ZIPResourceRepository),
-                typeof(OEIShared.IO.KEYResourceRepository)
+                typeof(ERFResourceRepository),
+                typeof(DirectoryResourceRepository),
+                typeof(ZIPResourceRepository),
+                typeof(KEYResourceRepository)
             };
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var selected = new List<OEIShared.IO.IResourceEntry>();
+            var selected = new List<IResourceEntry>();
             foreach (Type structuralType in structuralOrder)
             {
                 foreach (var repository in repositories)
@@ -787,18 +787,18 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
                     for (int index = repository.Resources.Count - 1;
                         index >= 0; index--)
                     {
-                    var entry = repository.Resources[index];
-                    if (entry.ResourceType != ResNss)
-                    {
-                        continue;
+                        var entry = repository.Resources[index];
+                        if (entry.ResourceType != ResNss)
+                        {
+                            continue;
+                        }
+                        if (!seen.Add(entry.ResRef.Value))
+                        {
+                            continue;
+                        }
+                        selected.Add(entry);
                     }
-                    if (!seen.Add(entry.ResRef.Value))
-                    {
-                        continue;
-                    }
-                    selected.Add(entry);
                 }
-            }
             }
             foreach (var entry in selected.OrderBy(
                 value => value.ResRef.Value,
@@ -831,8 +831,8 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
         }
 
         private static void ValidateWinnerIdentity(
-            OEIShared.IO.IResourceEntry entry,
-            OEIShared.IO.IResourceRepository repository,
+            IResourceEntry entry,
+            IResourceRepository repository,
             string logicalName)
         {
             if (entry.ResourceType != ResNss ||
@@ -854,14 +854,14 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
         public bool TryGetCurrentSource(string logicalName, out string content)
         {
             content = null;
-            var entry = OEIShared.IO.ResourceManager.Instance.GetEntry(
-                new OEIShared.Utils.OEIResRef(logicalName), ResNss);
-            if (entry == null || entry is OEIShared.IO.MissingResourceEntry ||
-                NWN2Toolset.NWN2ToolsetMainForm.App == null)
+            var entry = ResourceManager.Instance.GetEntry(
+                new OEIResRef(logicalName), ResNss);
+            if (entry == null || entry is MissingResourceEntry ||
+                NWN2ToolsetMainForm.App == null)
             {
                 return false;
             }
-            var viewer = NWN2Toolset.NWN2ToolsetMainForm.App.GetViewerForResource(
+            var viewer = NWN2ToolsetMainForm.App.GetViewerForResource(
                 entry.FullName);
             if (viewer == null)
             {
@@ -887,12 +887,12 @@ namespace NWN2ScriptCompiler.ToolsetPlugin
             return true;
         }
 
-        private static byte[] ReadEntry(OEIShared.IO.IResourceEntry entry)
+        private static byte[] ReadEntry(IResourceEntry entry)
         {
             try
             {
-                using (System.IO.Stream stream = entry.GetStream(false))
-                using (var buffer = new System.IO.MemoryStream())
+                using (Stream stream = entry.GetStream(false))
+                using (var buffer = new MemoryStream())
                 {
                     stream.CopyTo(buffer);
                     return buffer.ToArray();
